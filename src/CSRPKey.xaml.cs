@@ -1,0 +1,75 @@
+using System;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Forms;
+using System.IO;
+
+namespace DRAVAREL
+{
+    /// <summary>
+    /// Interaction logic for CSRPKey.xaml
+    /// </summary>
+    public partial class CSRPKey : Window
+    {
+        Main main;
+
+        public CSRPKey(Main m, string text)
+        {
+            InitializeComponent();
+            this.main = m;
+            txt_CSR.AppendText(text);
+        }
+
+        private void btn_Close_Click(object sender, RoutedEventArgs e)
+        {
+            this.Close();
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            // Cleared before checkActiveStatus runs, so Main.CSRPKey reads null during that call.
+            this.main.CSRPKey = null;
+            this.main.checkActiveStatus();
+        }
+
+        public void setText(string s)
+        {
+            // Clearing first makes the new text replace the old instead of adding to it.
+            txt_CSR.Document.Blocks.Clear();
+            txt_CSR.AppendText(s);
+        }
+
+        private void btn_Copy_Click(object sender, RoutedEventArgs e)
+        {
+            TextRange tr = new TextRange(txt_CSR.Document.ContentStart, txt_CSR.Document.ContentEnd);
+            System.Windows.Forms.Clipboard.SetDataObject(tr.Text);
+            PKSTATUS.Content = "Private Key Copied to Clipboard.";
+        }
+
+        private void btn_Save_Click(object sender, RoutedEventArgs e)
+        {
+            string Path;
+            string[] temp1;
+            // The title rule is the same as in the CSR window. The "_PK" suffix keeps the default
+            // name apart from the CSR file, so "Private Key - web01" gives "web01_PK.txt". Without
+            // a dash, temp1[1] throws.
+            temp1 = this.Title.Split('-');
+            SaveFileDialog saveFileDialog1 = new SaveFileDialog();
+            saveFileDialog1.Filter = "Text File|*.txt";
+            saveFileDialog1.FileName = temp1[1].Trim() + "_PK.txt";
+            if (saveFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                Path = System.IO.Path.GetFullPath(saveFileDialog1.FileName);
+            }
+            else { return; }
+            TextRange tr = new TextRange(txt_CSR.Document.ContentStart, txt_CSR.Document.ContentEnd);
+            // FileMode.Create overwrites an existing file of that name.
+            FileStream fStream = new FileStream(Path, FileMode.Create, FileAccess.Write);
+            fStream.Write(System.Text.Encoding.ASCII.GetBytes(tr.Text), 0, tr.Text.Length);
+            fStream.Close();
+            PKSTATUS.Content = "Private Key Saved to File.";
+        }
+    }
+}
