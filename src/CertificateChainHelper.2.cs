@@ -11,13 +11,13 @@ using Org.BouncyCastle.X509.Extension;
 
 namespace DRAVAREL
 {
-    class CertificateChainHelper
+    static partial class CertificateChainHelper
     {
         /// <summary>
         /// Item2 is set only on Success and holds a temporary .pfx path. Every outcome shows its
         /// own message box, and callers may show another one.
         /// </summary>
-        public static Tuple<FixPfxResult,string> FixPfxFile(string certSourcePath, string certPassword, string privateKeyPem)
+        public static Tuple<FixPfxResult,string> FixPfxFileUsingWindows(string certSourcePath, string certPassword, string privateKeyPem)
         {
 
             // GetRandomFileName already includes an extension, so the path ends up with two
@@ -51,7 +51,7 @@ namespace DRAVAREL
                     {
                         // Reloads from certSourcePath instead of reusing certData, then exports
                         // with the original password.
-                        var correctcert2 = CertificateChainHelper.GetCompleteChainUsingWindows(new X509Certificate2(certSourcePath, certPassword, X509KeyStorageFlags.Exportable));
+                        var correctcert2 = CertificateChainHelper.GetCompleteCertificateUsingWindows(new X509Certificate2(certSourcePath, certPassword, X509KeyStorageFlags.Exportable));
                         System.IO.File.WriteAllBytes(workPath, correctcert2.Export(X509ContentType.Pfx, certPassword));
                         var result = new Tuple<FixPfxResult, string>(FixPfxResult.Success, workPath);
                         return result;
@@ -101,7 +101,7 @@ namespace DRAVAREL
         /// </summary>
         /// <param name="orig"></param>
         /// <returns></returns>
-        public static X509Certificate2 GetCompleteChainUsingWindows(X509Certificate2 orig)
+        public static X509Certificate2 GetCompleteCertificateUsingWindows(X509Certificate2 orig)
         {
             var result = new X509Certificate2(orig.RawData);
             X509Chain chain = new X509Chain();
@@ -126,6 +126,30 @@ namespace DRAVAREL
         }
 
         #region Helpers
+        /// <summary>
+        /// True when no chain status entry is PartialChain. With verbose, an incomplete chain is
+        /// described in a message box: each element's subject, then the issuer that was not found.
+        /// </summary>
+        public static bool ChainIsComplete(this X509Chain chain, bool verbose = false)
+        {
+            if (!chain.ChainStatus.Any(x => x.Status == X509ChainStatusFlags.PartialChain))
+            {
+                return true;
+            }
+
+            if (verbose)
+            {
+                var details = "Unable to complete the certificate chain\n";
+                foreach (var element in chain.ChainElements)
+                {
+                    details += element.Certificate.Subject + "\n";
+                }
+                details += "Missing issuer: " + chain.ChainElements[chain.ChainElements.Count - 1].Certificate.Issuer;
+                System.Windows.Forms.MessageBox.Show(details);
+            }
+            return false;
+        }
+
         public static byte[] ReadFileBytes(string path)
         {
             return null;
@@ -184,7 +208,7 @@ namespace DRAVAREL
             var info = Org.BouncyCastle.Pkcs.PrivateKeyInfoFactory.CreatePrivateKeyInfo(DotNetUtilities.GetRsaKeyPair(keyCertificate.PrivateKey as System.Security.Cryptography.RSACryptoServiceProvider).Private);
             var keyEncoded = info.ToAsn1Object().GetEncoded();
 
-            var certificateKeyEntry = new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(Org.BouncyCastle.Pkcs.PrivateKeyFactory.CreateKey(keyEncoded));
+            var certificateKeyEntry = new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(Org.BouncyCastle.Security.PrivateKeyFactory.CreateKey(keyEncoded));
             var store2 = new Pkcs12StoreBuilder().SetUseDerEncoding(true).Build();
             store2.SetKeyEntry("importedkey", certificateKeyEntry, x509certificates);
 
@@ -288,7 +312,7 @@ namespace DRAVAREL
         #endregion
     }
 
-    enum FixPfxResult
+    public enum FixPfxResult
     {
         Success,
         SelfSignedCertificate,

@@ -13,7 +13,7 @@ namespace DRAVAREL
     /// a self-issued root. Each issuer is looked for in the given bundle first, then in the local
     /// machine Root store.
     /// </summary>
-    public static class CertificateChainHelper
+    public static partial class CertificateChainHelper
     {
         /// <summary>
         /// Returns the outcome and the path of the written file; the path is null for every result

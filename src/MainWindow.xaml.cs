@@ -638,7 +638,7 @@ namespace DRAVAREL
                 {
                     try
                     {
-                        var correctcert2 = CertificateChainHelper.GetCompleteChainUsingWindows(new X509Certificate2(correctcert, pass, X509KeyStorageFlags.Exportable));
+                        var correctcert2 = CertificateChainHelper.GetCompleteCertificateUsingWindows(new X509Certificate2(correctcert, pass, X509KeyStorageFlags.Exportable));
                         // The Windows-built certificate is re-exported with the same password, so
                         // later steps can keep using pass.
                         correctcert = correctcert2.Export(X509ContentType.Pfx, pass);
@@ -1214,7 +1214,7 @@ namespace DRAVAREL
 
             // No private key PEM is passed here. On Success, Item2 is the repaired temporary file,
             // which replacePFX then installs.
-            var fixPfxResult = CertificateChainHelper.FixPfxFile(pfxpath, pfxpass, null);
+            var fixPfxResult = CertificateChainHelper.FixPfxFileUsingWindows(pfxpath, pfxpass, null);
             switch (fixPfxResult.Item1)
             {
                 case FixPfxResult.Success:
