@@ -15,9 +15,9 @@ using BcCertificate = Org.BouncyCastle.X509.X509Certificate;
 namespace DRAVAREL.Tests
 {
     /// <summary>
-    /// Certificates are made fresh for each run: a CA, a leaf that it signs, and a self-signed
-    /// certificate, each written as a password-protected .pfx in a temporary folder. The CA is
-    /// put in no store, so the leaf's chain can never be completed.
+    /// Certificates are made fresh for each run: a leaf signed by a CA key, and a self-signed
+    /// certificate, each written as a password-protected .pfx in a temporary folder. The CA's
+    /// certificate is in no file or store, so the leaf's chain can never be completed.
     /// </summary>
     public class CertificateChainHelperTests : IDisposable
     {
@@ -32,7 +32,6 @@ namespace DRAVAREL.Tests
         {
             Directory.CreateDirectory(folder);
             var caKey = NewKeyPair();
-            var ca = NewCertificate("CN=Test CA", caKey, "CN=Test CA", caKey);
             var leafKey = NewKeyPair();
             leafPfx = WritePfx("leaf.pfx", NewCertificate("CN=leaf.test", leafKey, "CN=Test CA", caKey), leafKey);
             var selfKey = NewKeyPair();
