@@ -127,12 +127,14 @@ namespace DRAVAREL
 
         #region Helpers
         /// <summary>
-        /// True when no chain status entry is PartialChain. With verbose, an incomplete chain is
-        /// described in a message box: each element's subject, then the issuer that was not found.
+        /// True when no chain status entry is PartialChain or UntrustedRoot. With verbose, an
+        /// incomplete chain is described in a message box: each element's subject, then the issuer
+        /// that was not found or is not trusted.
         /// </summary>
         public static bool ChainIsComplete(this X509Chain chain, bool verbose = false)
         {
-            if (!chain.ChainStatus.Any(x => x.Status == X509ChainStatusFlags.PartialChain))
+            if (!chain.ChainStatus.Any(x => x.Status == X509ChainStatusFlags.PartialChain
+                || x.Status == X509ChainStatusFlags.UntrustedRoot))
             {
                 return true;
             }
@@ -144,7 +146,7 @@ namespace DRAVAREL
                 {
                     details += element.Certificate.Subject + "\n";
                 }
-                details += "Missing issuer: " + chain.ChainElements[chain.ChainElements.Count - 1].Certificate.Issuer;
+                details += "Missing or untrusted issuer: " + chain.ChainElements[chain.ChainElements.Count - 1].Certificate.Issuer;
                 System.Windows.Forms.MessageBox.Show(details);
             }
             return false;

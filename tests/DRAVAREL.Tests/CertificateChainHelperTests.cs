@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
@@ -101,10 +102,18 @@ namespace DRAVAREL.Tests
         }
 
         [Fact]
-        public void CanCompleteChainBeFormed_FailsOnlyWhenAnIssuerIsMissing()
+        public void CanCompleteChainBeFormed_TrueOnlyForAChainEndingInATrustedRoot()
         {
-            Assert.True(CertificateChainHelper.CanCompleteChainBeFormed(new X509Certificate2Collection(Open(selfSignedPfx))));
+            Assert.False(CertificateChainHelper.CanCompleteChainBeFormed(new X509Certificate2Collection(Open(selfSignedPfx))));
             Assert.False(CertificateChainHelper.CanCompleteChainBeFormed(new X509Certificate2Collection(Open(leafPfx))));
+
+            var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadOnly);
+            var trustedRoot = store.Certificates.Cast<X509Certificate2>().First(certificate =>
+                certificate.PublicKey.Oid.Value == "1.2.840.113549.1.1.1"
+                && certificate.NotBefore < DateTime.Now && certificate.NotAfter > DateTime.Now);
+            store.Close();
+            Assert.True(CertificateChainHelper.CanCompleteChainBeFormed(new X509Certificate2Collection(trustedRoot)));
         }
 
         [Fact]
