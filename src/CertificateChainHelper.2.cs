@@ -97,13 +97,14 @@ namespace DRAVAREL
         }
 
         /// <summary>
-        /// This method tries to rebuild the chain files alternatively
+        /// This method tries to rebuild the chain files alternatively. The result runs from the
+        /// given certificate up to the root.
         /// </summary>
         /// <param name="orig"></param>
         /// <returns></returns>
-        public static X509Certificate2 GetCompleteCertificateUsingWindows(X509Certificate2 orig)
+        public static X509Certificate2Collection GetCompleteCertificateUsingWindows(X509Certificate2 orig)
         {
-            var result = new X509Certificate2(orig.RawData);
+            var result = new X509Certificate2Collection();
             X509Chain chain = new X509Chain();
             {
                 chain.ChainPolicy.ExtraStore.Add(orig);
@@ -115,7 +116,7 @@ namespace DRAVAREL
             // The original certificate is also in ExtraStore, so the build can use it. The throw
             // below sends callers to their failure branch.
             chain.Build(orig);
-            result = chain.ChainElements[0].Certificate;
+            foreach (var element in chain.ChainElements) result.Add(element.Certificate);
 
             if (!chain.ChainIsComplete())
             {
@@ -164,16 +165,16 @@ namespace DRAVAREL
         /// </summary>s
         /// <param name="cert2"></param>
         /// <param name="outPath"></param>
-        public static void ExportCertificate(X509Certificate2Collection cert2, string outPath)
+        /// <param name="password">protects the written pfx</param>
+        public static void ExportCertificate(X509Certificate2Collection cert2, string outPath, string password)
         {
             //Backup incomplete bundle
             if (System.IO.File.Exists(outPath))
             {
-                // An existing output file is first copied to ".BAK". Copy throws if that backup
-                // already exists, and the method then returns without writing.
+                // An existing output file is first copied to ".BAK", replacing an older backup.
                 try
                 {
-                    System.IO.File.Copy(outPath, outPath + ".BAK");
+                    System.IO.File.Copy(outPath, outPath + ".BAK", true);
                     System.IO.File.Delete(outPath);
                 }
                 catch (Exception)
@@ -183,8 +184,6 @@ namespace DRAVAREL
                 }
             }
 
-            // Format "N" gives 32 hex digits with no hyphens.
-            var password = Guid.NewGuid().ToString("N");
             var certificate = getSystemCertificates(cert2, password);
 
             System.IO.File.WriteAllBytes(outPath, certificate);

@@ -105,7 +105,9 @@ namespace DRAVAREL
                     completedChain = chainCollection;
                 }
                 // The end certificate can go last because the chain walk locates it by
-                // identifiers, not by position.
+                // identifiers, not by position. A copy of it in the bundle gives way to ourCert,
+                // which holds the key.
+                if (completedChain.Contains(ourCert)) completedChain.Remove(ourCert);
                 completedChain.Add(ourCert);
 
 

@@ -19,7 +19,7 @@ namespace DRAVAREL
             InitializeComponent();
             string message = "CHAIN: \r\n";
 
-            message = "Leaf Cert        : " + certificateIdentifiers[0] + "\r\n\r\n";
+            message += "Leaf Cert        : " + certificateIdentifiers[0] + "\r\n\r\n";
 
             if (certificateIdentifiers.Count > 2)
             {

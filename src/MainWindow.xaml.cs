@@ -155,11 +155,13 @@ namespace DRAVAREL
 
         /// <summary>
         /// The request and key text are generated before the CSR is added, so the autosave written
-        /// next includes both PEM strings.
+        /// next includes both PEM strings. Without them, as when no country is chosen, nothing is
+        /// added.
         /// </summary>
         public void addCSR(CSR csr)
         {
             createCSRText(csr, CSRDialog.algCodes[CSRDialog.cmb_Algs.SelectedIndex]);
+            if (csr.Request == null) return;
 
             CSRList.Add(csr);
             lst_Csrs.Items.Add(csr);
@@ -378,15 +380,15 @@ namespace DRAVAREL
 
         /// <summary>
         /// Order: load server.xml into memory, back up server.xml and allinone.pfx, swap in the new
-        /// pfx, delete and rewrite server.xml with the new keystorePass. On any exception, the
-        /// in-memory document is written back and the pfx is restored from its backup.
+        /// pfx, delete and rewrite server.xml with the new keystorePass. On any exception, a copy of
+        /// the document as loaded is written back and the pfx is restored from its backup.
         /// </summary>
         public bool replacePFX(string certPath, string password)
         {
             // Loaded before any file is touched, so the catch block can rewrite server.xml even
             // after it has been deleted below.
             var doc = XDocument.Load(DualShield_Dir + "\\conf\\server.xml");
-            var origDoc = doc;
+            var origDoc = new XDocument(doc);
             string origFile = "";
 
 
@@ -454,7 +456,7 @@ namespace DRAVAREL
             }
             catch (Exception ex)
             {
-                // Rollback: restores server.xml from the in-memory document, then replaces
+                // Rollback: restores server.xml from the unchanged copy, then replaces
                 // allinone.pfx with the backup and removes the backup file.
                 MessageBox.Show("There was an error Replacing the DualShield SSO Certificate, Press OK to Revert Changes: " + ex.Message, "Error Replacing SSO Certificate");
                 origDoc.Save(DualShield_Dir + "\\conf\\server.xml");
@@ -568,6 +570,7 @@ namespace DRAVAREL
                             {
                                 var certBC = new X509CertificateParser().ReadCertificate(item.GetRawCertData());
                                 var certEntBC = new Org.BouncyCastle.Pkcs.X509CertificateEntry(certBC);
+                                if (certTotal == certificates.Length) Array.Resize(ref certificates, certTotal * 2);
                                 certificates[certTotal] = certEntBC;
                                 certTotal++;
                             }
@@ -577,6 +580,7 @@ namespace DRAVAREL
                             X509Certificate2 c = new X509Certificate2(name);
                             var certBC = new X509CertificateParser().ReadCertificate(c.GetRawCertData());
                             var certEntBC = new Org.BouncyCastle.Pkcs.X509CertificateEntry(certBC);
+                            if (certTotal == certificates.Length) Array.Resize(ref certificates, certTotal * 2);
                             certificates[certTotal] = certEntBC;
                             certTotal++;
                         }
@@ -639,7 +643,7 @@ namespace DRAVAREL
                     try
                     {
                         var correctcert2 = CertificateChainHelper.GetCompleteCertificateUsingWindows(new X509Certificate2(correctcert, pass, X509KeyStorageFlags.Exportable));
-                        // The Windows-built certificate is re-exported with the same password, so
+                        // The Windows-built chain is re-exported with the same password, so
                         // later steps can keep using pass.
                         correctcert = correctcert2.Export(X509ContentType.Pfx, pass);
                     }
@@ -727,28 +731,28 @@ namespace DRAVAREL
         }
 
         /// <summary>
-        /// Reads serialized strings until the end of the stream. Any failure, including a missing
-        /// file, yields an empty list.
+        /// Reads serialized strings until the end of the stream. A failure, such as a missing file
+        /// or an entry that cannot be read, ends the reading; the entries read before it are kept.
         /// </summary>
         public List<CSR> readAutoSaveFile()
         {
+            List<CSR> cs = new List<CSR>();
             try
             {
-                List<CSR> cs = new List<CSR>();
-
                 // The binder here covers only the outer string records. StringToObject applies its
                 // own binder to the inner CSR data.
                 IFormatter formatter = new BinaryFormatter { Binder = new SaveFileBinder() };
-                Stream stream = new FileStream(Current_Location + "\\DRAVAREL.sav", FileMode.Open, FileAccess.Read, FileShare.None);
-
-                while (stream.Position != stream.Length)
+                using (Stream stream = new FileStream(Current_Location + "\\DRAVAREL.sav", FileMode.Open, FileAccess.Read, FileShare.None))
                 {
-                    CSR c = (CSR)StringToObject((string)formatter.Deserialize(stream));
-                    cs.Add(c);
-                    lst_Csrs.Items.Add(c);
-                }
+                    while (stream.Position != stream.Length)
+                    {
+                        CSR c = (CSR)StringToObject((string)formatter.Deserialize(stream));
+                        cs.Add(c);
+                        lst_Csrs.Items.Add(c);
+                    }
 
-                stream.Close();
+                    stream.Close();
+                }
 
                 return cs;
             }
@@ -756,7 +760,7 @@ namespace DRAVAREL
             {
 
             }
-            return new List<CSR>();
+            return cs;
 
 
         }
@@ -1125,9 +1129,10 @@ namespace DRAVAREL
             }
             catch (Exception ex)
             {
-
+                MessageBox.Show(ex.Message, "Error Reading DualShield Certificate");
+                CSRDialog?.Close();
             }
-            // Reached after any exception, with the CSR dialog already open.
+            // Reached after any exception, with the message shown and the CSR dialog closed.
             return false;
 
         }

@@ -56,6 +56,7 @@ namespace DRAVAREL
             {
                 txt_Replace_Cert.Text = sfd.FileName;
                 certPath = sfd.FileName;
+                btn_Import.IsEnabled = false;
                 // The prompt is modeless. Import stays disabled until its Submit runs checkPFX.
                 p = new PFXPass(this);
                 p.Show();

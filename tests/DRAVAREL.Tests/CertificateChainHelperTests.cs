@@ -18,7 +18,7 @@ namespace DRAVAREL.Tests
     /// <summary>
     /// Certificates are made fresh for each run: a leaf signed by a CA key, and a self-signed
     /// certificate, each written as a password-protected .pfx in a temporary folder. The CA's
-    /// certificate is in no file or store, so the leaf's chain can never be completed.
+    /// certificate is in no file, and in a store only while a test trusts it.
     /// </summary>
     public class CertificateChainHelperTests : IDisposable
     {
@@ -28,12 +28,14 @@ namespace DRAVAREL.Tests
         readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly string leafPfx;
         readonly string selfSignedPfx;
+        readonly X509Certificate2 caCertificate;
 
         public CertificateChainHelperTests()
         {
             Directory.CreateDirectory(folder);
             var caKey = NewKeyPair();
             var leafKey = NewKeyPair();
+            caCertificate = new X509Certificate2(NewCertificate("CN=Test CA", caKey, "CN=Test CA", caKey).GetEncoded());
             leafPfx = WritePfx("leaf.pfx", NewCertificate("CN=leaf.test", leafKey, "CN=Test CA", caKey), leafKey);
             var selfKey = NewKeyPair();
             selfSignedPfx = WritePfx("self.pfx", NewCertificate("CN=self.test", selfKey, "CN=self.test", selfKey), selfKey);
@@ -117,10 +119,26 @@ namespace DRAVAREL.Tests
         }
 
         [Fact]
-        public void WindowsChainBuilding_ThrowsWhenTheIssuerIsInNoStore()
+        public void WindowsChainBuilding_GivesTheWholeChainOrThrowsWhenTheIssuerIsInNoStore()
         {
             Assert.Throws<Exception>(() => CertificateChainHelper.GetCompleteChainUsingWindows(Open(leafPfx)));
             Assert.Throws<Exception>(() => CertificateChainHelper.GetCompleteCertificateUsingWindows(Open(leafPfx)));
+
+            // Under Mono the CurrentUser Root store is a folder in the home directory.
+            var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(caCertificate);
+            try
+            {
+                var chain = CertificateChainHelper.GetCompleteCertificateUsingWindows(Open(leafPfx));
+                Assert.Equal(new[] { "CN=leaf.test", "CN=Test CA" }, chain.Cast<X509Certificate2>().Select(certificate => certificate.Subject));
+                Assert.True(chain[0].HasPrivateKey);
+            }
+            finally
+            {
+                store.Remove(caCertificate);
+                store.Close();
+            }
         }
     }
 }
