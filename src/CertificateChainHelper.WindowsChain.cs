@@ -51,10 +51,9 @@ namespace DRAVAREL
                     {
                         // Reloads from certSourcePath instead of reusing certData, then exports
                         // with the original password.
-                        var correctcert2 = CertificateChainHelper.GetCompleteCertificateUsingWindows(new X509Certificate2(certSourcePath, certPassword, X509KeyStorageFlags.Exportable));
-                        System.IO.File.WriteAllBytes(workPath, correctcert2.Export(X509ContentType.Pfx, certPassword));
-                        var result = new Tuple<FixPfxResult, string>(FixPfxResult.Success, workPath);
-                        return result;
+                        var completedChain = CertificateChainHelper.GetCompleteCertificateUsingWindows(new X509Certificate2(certSourcePath, certPassword, X509KeyStorageFlags.Exportable));
+                        System.IO.File.WriteAllBytes(workPath, completedChain.Export(X509ContentType.Pfx, certPassword));
+                        return new Tuple<FixPfxResult, string>(FixPfxResult.Success, workPath);
                     }
                     catch (Exception ex)
                     {
@@ -106,9 +105,7 @@ namespace DRAVAREL
         {
             var result = new X509Certificate2Collection();
             X509Chain chain = new X509Chain();
-            {
-                chain.ChainPolicy.ExtraStore.Add(orig);
-            }
+            chain.ChainPolicy.ExtraStore.Add(orig);
             chain.ChainPolicy.RevocationFlag = X509RevocationFlag.EntireChain;
             chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
             chain.ChainPolicy.UrlRetrievalTimeout = new TimeSpan(0, 2, 0);
@@ -162,7 +159,7 @@ namespace DRAVAREL
 
         /// <summary>
         /// This method tries to rebuild the chain files manually
-        /// </summary>s
+        /// </summary>
         /// <param name="cert2"></param>
         /// <param name="outPath"></param>
         /// <param name="password">protects the written pfx</param>
@@ -210,13 +207,13 @@ namespace DRAVAREL
             var keyEncoded = info.ToAsn1Object().GetEncoded();
 
             var certificateKeyEntry = new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(Org.BouncyCastle.Security.PrivateKeyFactory.CreateKey(keyEncoded));
-            var store2 = new Pkcs12StoreBuilder().SetUseDerEncoding(true).Build();
-            store2.SetKeyEntry("importedkey", certificateKeyEntry, x509certificates);
+            var store = new Pkcs12StoreBuilder().SetUseDerEncoding(true).Build();
+            store.SetKeyEntry("importedkey", certificateKeyEntry, x509certificates);
 
             byte[] encoded = null;
             using (var stream = new System.IO.MemoryStream())
             {
-                store2.Save(stream, password.ToCharArray(), new SecureRandom());
+                store.Save(stream, password.ToCharArray(), new SecureRandom());
                 encoded = stream.ToArray();
             }
             return encoded;
@@ -239,8 +236,8 @@ namespace DRAVAREL
             foreach (X509Certificate2 x509 in collection)
             {
                 var reference = x509;
-                var bCastExtension = new X509CertificateParser().ReadCertificate(reference.RawData);
-                var subjectDN = bCastExtension.SubjectDN;
+                var bouncyCastleCertificate = new X509CertificateParser().ReadCertificate(reference.RawData);
+                var subjectDN = bouncyCastleCertificate.SubjectDN;
 
                 // Certificates whose subject DN matches this exact string are skipped entirely,
                 // including their issuers.
@@ -262,17 +259,17 @@ namespace DRAVAREL
                             break;
                         }
 
-                        var flag = false;
+                        var hasAuthorityInformationAccess = false;
                         foreach (X509Extension extension in reference.Extensions)
                         {
                             if (extension.Oid.FriendlyName != "Authority Information Access")
                             {
                                 continue;
                             }
-                            flag = true;
+                            hasAuthorityInformationAccess = true;
                             break;
                         }
-                        if (!flag)
+                        if (!hasAuthorityInformationAccess)
                         {
                             break;
                         }
