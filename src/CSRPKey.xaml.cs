@@ -51,14 +51,14 @@ namespace DRAVAREL
         private void btn_Save_Click(object sender, RoutedEventArgs e)
         {
             string Path;
-            string[] temp1;
+            string[] titleParts;
             // The title rule is the same as in the CSR window. The "_PK" suffix keeps the default
             // name apart from the CSR file, so "Private Key - web01" gives "web01_PK.txt". Without
-            // a dash, temp1[1] throws.
-            temp1 = this.Title.Split('-');
+            // a dash, titleParts[1] throws.
+            titleParts = this.Title.Split('-');
             SaveFileDialog saveFileDialog1 = new SaveFileDialog();
             saveFileDialog1.Filter = "Text File|*.txt";
-            saveFileDialog1.FileName = temp1[1].Trim() + "_PK.txt";
+            saveFileDialog1.FileName = titleParts[1].Trim() + "_PK.txt";
             if (saveFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 Path = System.IO.Path.GetFullPath(saveFileDialog1.FileName);

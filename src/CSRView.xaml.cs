@@ -55,13 +55,14 @@ namespace DRAVAREL
         private void btn_Save_Click(object sender, RoutedEventArgs e)
         {
             string Path;
-            string[] temp1;
+            string[] titleParts;
             // The title must contain a '-'. The trimmed text after the first one becomes the
-            // default name, so "CSR - web01" gives "web01.txt". Without a dash, temp1[1] throws.
-            temp1 = this.Title.Split('-');
+            // default name, so "CSR - web01" gives "web01.txt". Without a dash, titleParts[1]
+            // throws.
+            titleParts = this.Title.Split('-');
             SaveFileDialog saveFileDialog1 = new SaveFileDialog();
             saveFileDialog1.Filter = "Text File|*.txt";
-            saveFileDialog1.FileName = temp1[1].Trim() + ".txt";
+            saveFileDialog1.FileName = titleParts[1].Trim() + ".txt";
             if (saveFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 Path = System.IO.Path.GetFullPath(saveFileDialog1.FileName);

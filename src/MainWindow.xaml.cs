@@ -66,11 +66,9 @@ namespace DRAVAREL
 
             InitializeComponent();
 
-            BitmapImage snagImage;
-            Bitmap img_snag = new Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream("DRAVAREL.Resources.logo.png"));
-            snagImage = BitmapToImageSource(img_snag);
+            Bitmap logoBitmap = new Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream("DRAVAREL.Resources.logo.png"));
 
-            Logo.Source = snagImage;
+            Logo.Source = BitmapToImageSource(logoBitmap);
 
             // readAutoSaveFile also adds each entry to lst_Csrs, so CSRList and the ListView start
             // out holding the same items.
@@ -425,14 +423,14 @@ namespace DRAVAREL
 
 
 
-                List<IEnumerable<XElement>> _servers = doc.Descendants("Service").Select(service => new
+                List<IEnumerable<XElement>> serviceConnectors = doc.Descendants("Service").Select(service => new
                 {
                     connectors = service.Descendants("Connector"),
                 }).Select(x => x.connectors).ToList();
 
 
                 // keystorePass
-                foreach (var connectors in _servers)
+                foreach (var connectors in serviceConnectors)
                 {
                     foreach (var connector in connectors)
                     {
@@ -509,12 +507,12 @@ namespace DRAVAREL
 
                     XDocument doc = XDocument.Load(DualShield_Dir + "\\conf\\server.xml");
 
-                    List<IEnumerable<XElement>> _servers = doc.Descendants("Service").Select(service => new
+                    List<IEnumerable<XElement>> serviceConnectors = doc.Descendants("Service").Select(service => new
                     {
                         connectors = service.Descendants("Connector"),
                     }).Select(x => x.connectors).ToList();
 
-                    foreach (var connectors in _servers)
+                    foreach (var connectors in serviceConnectors)
                     {
                         foreach (var connector in connectors)
                         {
@@ -535,13 +533,13 @@ namespace DRAVAREL
                 else
                 {
                     //If not DUALSHIELD ask string dir 
-                    System.Windows.Forms.SaveFileDialog filebit = new System.Windows.Forms.SaveFileDialog();
-                    filebit.FileName = csr.CN + ".pfx";
+                    System.Windows.Forms.SaveFileDialog saveFileDialog = new System.Windows.Forms.SaveFileDialog();
+                    saveFileDialog.FileName = csr.CN + ".pfx";
 
 
-                    if (filebit.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                    if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                     {
-                        fName = Path.GetFullPath(filebit.FileName);
+                        fName = Path.GetFullPath(saveFileDialog.FileName);
                     }
                     else
                     {
@@ -642,10 +640,10 @@ namespace DRAVAREL
                 {
                     try
                     {
-                        var correctcert2 = CertificateChainHelper.GetCompleteCertificateUsingWindows(new X509Certificate2(correctcert, pass, X509KeyStorageFlags.Exportable));
+                        var completedChain = CertificateChainHelper.GetCompleteCertificateUsingWindows(new X509Certificate2(correctcert, pass, X509KeyStorageFlags.Exportable));
                         // The Windows-built chain is re-exported with the same password, so
                         // later steps can keep using pass.
-                        correctcert = correctcert2.Export(X509ContentType.Pfx, pass);
+                        correctcert = completedChain.Export(X509ContentType.Pfx, pass);
                     }
                     catch (Exception)
                     {
@@ -972,12 +970,12 @@ namespace DRAVAREL
 
             pfxpass = null;
 
-            List<IEnumerable<XElement>> _servers = doc.Descendants("Service").Select(service => new
+            List<IEnumerable<XElement>> serviceConnectors = doc.Descendants("Service").Select(service => new
             {
                 connectors = service.Descendants("Connector"),
             }).Select(x => x.connectors).ToList();
 
-            foreach (var connectors in _servers)
+            foreach (var connectors in serviceConnectors)
             {
                 foreach (var connector in connectors)
                 {
@@ -1181,12 +1179,12 @@ namespace DRAVAREL
             string pfxpass = null;
 
             var doc = XDocument.Load(DualShield_Dir + "\\conf\\server.xml");
-            List<IEnumerable<XElement>> _servers = doc.Descendants("Service").Select(service => new
+            List<IEnumerable<XElement>> serviceConnectors = doc.Descendants("Service").Select(service => new
             {
                 connectors = service.Descendants("Connector"),
             }).Select(x => x.connectors).ToList();
 
-            foreach (var connectors in _servers)
+            foreach (var connectors in serviceConnectors)
             {
                 // break exits only this loop. The check below stops the outer loop once a
                 // non-blank password is found.

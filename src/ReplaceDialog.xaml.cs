@@ -50,12 +50,12 @@ namespace DRAVAREL
 
         private void btn_Replace_browse_Click(object sender, RoutedEventArgs e)
         {
-            OpenFileDialog sfd = new OpenFileDialog();
-            sfd.Filter = "PKCS#12 Files|*.pfx";
-            if (sfd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            OpenFileDialog ofd = new OpenFileDialog();
+            ofd.Filter = "PKCS#12 Files|*.pfx";
+            if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                txt_Replace_Cert.Text = sfd.FileName;
-                certPath = sfd.FileName;
+                txt_Replace_Cert.Text = ofd.FileName;
+                certPath = ofd.FileName;
                 btn_Import.IsEnabled = false;
                 // The prompt is modeless. Import stays disabled until its Submit runs checkPFX.
                 p = new PFXPass(this);
@@ -77,7 +77,7 @@ namespace DRAVAREL
                     try
                     {
 
-                    X509Certificate2Collection d = CertificateChainHelper.GetCompleteChainUsingWindows(new X509Certificate2(certPath, password, X509KeyStorageFlags.Exportable));
+                    X509Certificate2Collection completedChain = CertificateChainHelper.GetCompleteChainUsingWindows(new X509Certificate2(certPath, password, X509KeyStorageFlags.Exportable));
 
                     string[] arrCertPath = certPath.Split("\\".ToCharArray());
                     string fileName = arrCertPath[arrCertPath.Length - 1];
@@ -87,7 +87,7 @@ namespace DRAVAREL
                     string addChainString = fileName.Replace(".pfx", "") + "-WithChain.pfx";
                     string addChainPath = certPath.Replace(fileName, "") + addChainString;
 
-                    File.WriteAllBytes(addChainPath, d.Export(X509ContentType.Pfx, password));
+                    File.WriteAllBytes(addChainPath, completedChain.Export(X509ContentType.Pfx, password));
                     
                     main.replacePFX(addChainPath, password);
                     this.Close();
