@@ -201,7 +201,7 @@ namespace DRAVAREL
 
             // Display lines for the IncompleteChain dialog. The end certificate comes first, then
             // each issuer found in the bundle, then the issuer that could not be used.
-            var Chain = new List<string>();
+            var certificateIdentifiers = new List<string>();
             X509Certificate2 endOfChain;
             try
             {
@@ -222,7 +222,7 @@ namespace DRAVAREL
 
                 if (isFirstCert)
                 {
-                    Chain.Add(endOfChain.Subject + " " + subjectKeyIDString);
+                    certificateIdentifiers.Add(endOfChain.Subject + " " + subjectKeyIDString);
                     isFirstCert = false;
                 }
 
@@ -255,20 +255,20 @@ namespace DRAVAREL
                             !IsCertificateRootCa(foundIssuerCert))
                         {
                             // this means that the issuer is just an intermediate and not a root CA
-                            Chain.Add(endOfChain.Issuer + " (" + issuerKeyIDString + ")");
+                            certificateIdentifiers.Add(endOfChain.Issuer + " (" + issuerKeyIDString + ")");
                             successful = false;
                             break;
                         }
                     }
                     else
                     {
-                        Chain.Add(foundIssuerCert.Subject + " (" + issuerKeyIDString + ")");
+                        certificateIdentifiers.Add(foundIssuerCert.Subject + " (" + issuerKeyIDString + ")");
                     }
 
                     // Reached only when neither the bundle nor the Root store yielded the issuer.
                     if (foundIssuerCert == null)
                     {
-                        Chain.Add(endOfChain.Issuer + " (" + issuerKeyIDString + ")");
+                        certificateIdentifiers.Add(endOfChain.Issuer + " (" + issuerKeyIDString + ")");
                         successful = false;
                         break;
                     }
@@ -288,19 +288,19 @@ namespace DRAVAREL
                         if (foundIssuerCert != null && onlyUseWindowsForRootCa &&
                             !IsCertificateRootCa(foundIssuerCert))
                         {
-                            Chain.Add(endOfChain.Issuer ?? "");
+                            certificateIdentifiers.Add(endOfChain.Issuer ?? "");
                             successful = false;
                             break;
                         }
                     }
                     else
                     {
-                        Chain.Add(foundIssuerCert.Subject ?? "");
+                        certificateIdentifiers.Add(foundIssuerCert.Subject ?? "");
                     }
 
                     if (foundIssuerCert == null)
                     {
-                        Chain.Add(endOfChain.Issuer ?? "");
+                        certificateIdentifiers.Add(endOfChain.Issuer ?? "");
                         successful = false;
                         break;
                     }
@@ -311,7 +311,7 @@ namespace DRAVAREL
 
             if (!successful & showIncompleteChainDialog)
             {
-                var form = new IncompleteChain(Chain);
+                var form = new IncompleteChain(certificateIdentifiers);
                 form.ShowDialog();
             }
             return successful;
@@ -369,25 +369,25 @@ namespace DRAVAREL
 
         private static X509Certificate2 GetCertificateFromWindowsCertificateStoreBySubject(string subject)
         {
-            // the root OU is in the local machines certificate store so search for it
-            X509Certificate2 rootOU = null;
+            // the root CA is in the local machines certificate store so search for it
+            X509Certificate2 foundCertificate = null;
             // Only the LocalMachine Root store is searched, so intermediates are never found here.
             using (var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
             {
                 store.Open(OpenFlags.ReadOnly);
 
-                rootOU = GetCertificateFromCollectionBySubject(subject, store.Certificates);
+                foundCertificate = GetCertificateFromCollectionBySubject(subject, store.Certificates);
               
                 store.Close();
             }
 
-            return rootOU;
+            return foundCertificate;
         }
 
         private static X509Certificate2 GetCertificateFromCollectionBySubject(string subject,
             X509Certificate2Collection collection)
         {
-            X509Certificate2 rootOU = null;
+            X509Certificate2 foundCertificate = null;
             var certCollection =
                 collection.Find(X509FindType.FindBySubjectDistinguishedName,
                     subject, false);
@@ -395,24 +395,24 @@ namespace DRAVAREL
 
             // Exactly one match is required; no match or several matches give null, which counts
             // as not found. Expired certificates are included because validOnly is false.
-            if (certCollection.Count == 1) rootOU = certCollection[0];
-            return rootOU;
+            if (certCollection.Count == 1) foundCertificate = certCollection[0];
+            return foundCertificate;
         }
 
         private static X509Certificate2 GetCertificateFromWindowsCertificateStoreBySubjectKeyIdentifier(string subjectKeyIdentifier)
         {
-            // the root OU is in the local machines certificate store so search for it
-            X509Certificate2 rootOU = null;
+            // the root CA is in the local machines certificate store so search for it
+            X509Certificate2 foundCertificate = null;
             using (var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
             {
                 store.Open(OpenFlags.ReadOnly);
 
-                rootOU = GetCertificateFromCollectionBySubjectKeyIdentifier(subjectKeyIdentifier, store.Certificates);
+                foundCertificate = GetCertificateFromCollectionBySubjectKeyIdentifier(subjectKeyIdentifier, store.Certificates);
 
                 store.Close();
             }
 
-            return rootOU;
+            return foundCertificate;
         }
 
         /// <summary>
@@ -491,15 +491,15 @@ namespace DRAVAREL
         private static X509Certificate2 GetCertificateFromCollectionBySubjectKeyIdentifier(
             string subjectKeyIdentifier, X509Certificate2Collection collection)
         {
-            X509Certificate2 rootOU = null;
+            X509Certificate2 foundCertificate = null;
             var certCollection =
                 collection.Find(X509FindType.FindBySubjectKeyIdentifier,
                     subjectKeyIdentifier, false);
 
             // Same single-match rule as the subject lookup; several certificates with one
             // identifier count as not found.
-            if (certCollection.Count == 1) rootOU = certCollection[0];
-            return rootOU;
+            if (certCollection.Count == 1) foundCertificate = certCollection[0];
+            return foundCertificate;
         }
     }
 }

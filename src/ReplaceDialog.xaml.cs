@@ -16,7 +16,7 @@ namespace DRAVAREL
         public Main main;
         public string password;
         public string certPath;
-        private PFXPass p;
+        private PFXPass passwordPrompt;
 
         public ReplaceDialog(Main m)
         {
@@ -27,8 +27,8 @@ namespace DRAVAREL
         private void Window_Closed(object sender, EventArgs e)
         {
             main.ReplaceDialog = null;
-            // p is null when no file was browsed, so the empty catch absorbs that.
-            try { p.Close(); }
+            // passwordPrompt is null when no file was browsed, so the empty catch absorbs that.
+            try { passwordPrompt.Close(); }
             catch { }
             main.checkActiveStatus();
         }
@@ -58,8 +58,8 @@ namespace DRAVAREL
                 certPath = ofd.FileName;
                 btn_Import.IsEnabled = false;
                 // The prompt is modeless. Import stays disabled until its Submit runs checkPFX.
-                p = new PFXPass(this);
-                p.Show();
+                passwordPrompt = new PFXPass(this);
+                passwordPrompt.Show();
             }
         }
 
